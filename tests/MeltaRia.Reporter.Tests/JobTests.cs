@@ -1,0 +1,47 @@
+using System;
+using System.IO;
+using Xunit;
+
+namespace MeltaRia.Reporter.Tests
+{
+    // The jobs, started through Program.Main as the installer starts them.
+    public class JobTests
+    {
+        [Fact]
+        public void SendUploadsQueuedAndGivenEventsAndPurgesThem()
+        {
+            string root = Sample.NewFolder();
+            string reports = Path.Combine(root, "reports");
+            Sample.Queue(reports);
+            string sendFile = Path.Combine(root, "event.json");
+            File.WriteAllText(sendFile, Sample.EventJson(Guid.NewGuid().ToString()));
+
+            int exit = Program.Main(new[] { "--send", "--send-file", sendFile, "--endpoint", Sample.Endpoint,
+                "--reports-dir", reports, "--profile", Path.Combine(root, "profile.json") });
+
+            ReportRunSummary status = Sample.Status(reports);
+            Assert.Equal(0, exit);
+            Assert.Equal("confirmed", status.Outcome);
+            Assert.Equal(2, status.ConfirmedCount);
+            Assert.Empty(Directory.GetFiles(reports, "*.event.json"));
+            Assert.True(File.Exists(sendFile));
+            Assert.Contains("outcome=confirmed", File.ReadAllText(Path.Combine(reports, "reporting.log")));
+        }
+
+        [Fact]
+        public void ScheduleAttemptWithoutTaskSchedulerEndsPending()
+        {
+            string reports = Path.Combine(Sample.NewFolder(), "reports");
+            Sample.Queue(reports);
+
+            Program.Main(new[] { "--send", "--allow-schedule", "--endpoint", "https://meltaria-reports:8444/v1/installer-events",
+                "--reports-dir", reports, "--timeout-ms", "2000" });
+
+            ReportRunSummary status = Sample.Status(reports);
+            Assert.Equal("pending", status.Outcome);
+            Assert.False(status.TaskScheduled);
+            Assert.Contains("retry not scheduled: ", status.Detail);
+            Assert.Equal(1, status.RemainingCount);
+        }
+    }
+}
