@@ -1,16 +1,18 @@
 #!/usr/bin/env bash
 # The project's test command: installs what is missing, builds, starts the stand-in reporting
-# service, runs the tests under Mono and stops the stand-in again.
+# service, runs the tests under Mono (stubs/ first on PATH, for powershell.exe) and stops the
+# stand-in again.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 if ! dpkg -s mono-devel ca-certificates-mono openssl >/dev/null 2>&1; then
   apt-get update
   DEBIAN_FRONTEND=noninteractive apt-get install -y mono-devel ca-certificates-mono openssl
 fi
+[ -x .tools/pwsh ] || dotnet tool install --tool-path .tools PowerShell --version 7.6.10
 dotnet build tests/MeltaRia.Reporter.Tests -nologo
 stubs/start-report-server.sh
 trap 'kill "$(cat .standin/server.pid)"' EXIT
-export MONO_IOMAP=all
+export MONO_IOMAP=all PATH="$PWD/stubs:$PATH"
 packages=$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')
 rc=0
 mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \

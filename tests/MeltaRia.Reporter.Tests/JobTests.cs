@@ -43,5 +43,19 @@ namespace MeltaRia.Reporter.Tests
             Assert.Contains("retry not scheduled: ", status.Detail);
             Assert.Equal(1, status.RemainingCount);
         }
+
+        [Fact]
+        public void RunPsPassesArgumentsUnchangedAndReturnsTheScriptsExitCode()
+        {
+            string folder = Sample.NewFolder();
+            string script = Path.Combine(folder, "args.ps1");
+            File.WriteAllText(script, "param([string]$First, [string]$Second)\n" +
+                "Set-Content -Path (Join-Path $PSScriptRoot 'args.txt') -Value @($First, $Second) -Encoding utf8\nexit 3\n");
+            string[] given = { "two words", "say \"hi\" C:\\dir\\" };
+
+            Assert.Equal(3, Program.Main(new[] { "--run-ps", script, given[0], given[1] }));
+            Assert.Equal(given, File.ReadAllLines(Path.Combine(folder, "args.txt")));
+            Assert.Equal(1, Program.Main(new[] { "--run-ps", Path.Combine(folder, "missing.ps1"), "x" }));
+        }
     }
 }
