@@ -12,6 +12,12 @@ if [ ! -f "$state/cert.pem" ]; then
   openssl req -x509 -newkey rsa:2048 -nodes -days 825 -subj "/CN=meltaria-reports" \
     -addext "subjectAltName=DNS:meltaria-reports" -keyout "$state/key.pem" -out "$state/cert.pem" 2>/dev/null
 fi
+# A certificate for the same name trusted before, from another checkout, would shadow this one.
+for trusted in "$HOME"/.config/.mono/certs/Trust/*.cer; do
+  if [ -f "$trusted" ] && openssl x509 -inform DER -in "$trusted" -noout -subject | grep -q "CN = meltaria-reports$"; then
+    rm -f "$trusted"
+  fi
+done
 cert-sync --user "$state/cert.pem" >/dev/null
 if [ -f "$state/server.pid" ]; then
   kill "$(cat "$state/server.pid")" 2>/dev/null || true
