@@ -151,7 +151,7 @@ namespace MeltaRia.Reporter
                     invalid++;
                 }
             }
-            string invalidNote = invalid > 0 ? "; " + invalid + " invalid record(s) deleted" : "";
+            string invalidNote = invalid > 0 ? "; " + invalid + " invalid record(s) dropped" : "";
 
             string endpoint;
             try
