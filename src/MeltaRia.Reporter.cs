@@ -144,7 +144,7 @@ namespace MeltaRia.Reporter
             // example.com, example.org and example.net domains, and any host containing the
             // unset-configuration marker.
             if (Regex.IsMatch(host, @"(^|\.)(example|invalid|test|localhost)$") ||
-                Regex.IsMatch(host, @"^example\.(com|org|net)$") ||
+                Regex.IsMatch(host, @"(^|\.)example\.(com|org|net)$") ||
                 host.IndexOf("configure-before-release", StringComparison.Ordinal) >= 0)
             {
                 throw new InvalidOperationException(
