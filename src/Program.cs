@@ -2,9 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
-using System.Security.Cryptography;
 using System.Text;
-using System.Web.Script.Serialization;
 
 namespace MeltaRia.Reporter
 {
