@@ -405,9 +405,9 @@ namespace MeltaRia.Reporter
                 foreach (object entry in ipList)
                 {
                     string ipString = entry as string;
-                    System.Net.IPAddress parsedIp;
+                    IPAddress parsedIp;
                     if (String.IsNullOrEmpty(ipString) ||
-                        !System.Net.IPAddress.TryParse(ipString, out parsedIp))
+                        !IPAddress.TryParse(ipString, out parsedIp))
                     {
                         return false;
                     }
@@ -593,7 +593,7 @@ namespace MeltaRia.Reporter
                     Category = timedOut ? "network_timeout" : "network_error",
                     Retryable = true,
                     Confirmed = false,
-                    Detail = "Request failed: " + (ex.GetType().Name)
+                    Detail = "Request failed: " + ex.GetType().Name
                 };
             }
             finally
